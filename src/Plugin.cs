@@ -82,7 +82,7 @@ namespace ServerChatCommands
                 {
                     // Arguments go in the order type, then message, and must match the receiving
                     // ShowMessage handler.
-                    ZRoutedRpc.instance.InvokeRoutedRPC(0L, "ShowMessage", new object[] { type, message });
+                    ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ShowMessage", new object[] { type, message });
                 }
                 // Show directly in host's HUD
                 else if (MessageHud.instance != null)
