@@ -247,7 +247,7 @@ namespace ServerChatCommands
                 if (rawBytes == null || rawBytes.Length == 0)
                     return false;
 
-                // Create a simple hash over peer ID, method hash, and byte array
+                // FNV-1a hash of the payload bytes
                 uint h = 2166136261; // FNV offset basis
                 for (int i = 0; i < rawBytes.Length; i++)
                     h = (h ^ rawBytes[i]) * 16777619;
