@@ -80,11 +80,10 @@ public interface ISocket
     void Send(ZPackage pkg);
 }
 
-/// <summary>A player's connection with a fixed ping; no client reads it here, so what is sent is kept.</summary>
+/// <summary>A player's connection with a fixed ping; no player's client runs here, so what is sent goes nowhere.</summary>
 public class PeerSocket : ISocket
 {
     private readonly int m_ping;
-    public readonly List<ZPackage> m_sent = new List<ZPackage>();
 
     public PeerSocket(int ping) => m_ping = ping;
 
@@ -95,7 +94,9 @@ public class PeerSocket : ISocket
         outByteSec = inByteSec = 0f;
     }
 
-    public void Send(ZPackage pkg) => m_sent.Add(pkg);
+    public void Send(ZPackage pkg)
+    {
+    }
 }
 
 public class ZNetPeer

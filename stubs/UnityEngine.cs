@@ -18,7 +18,10 @@ namespace UnityEngine
         public void StartCoroutine(IEnumerator routine)
         {
             lock (Running)
+            {
+                Running.RemoveAll(task => task.IsCompleted);
                 Running.Add(Run(routine));
+            }
         }
 
         private static async Task Run(IEnumerator routine)
